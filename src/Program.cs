@@ -1,0 +1,166 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace WindowsPatchingHelperClient
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            CheckPatchFile();
+        }//Main
+
+        //See if there are any .msu files in the PatchDepot folder
+        //if so pass them all to the ExpandMSU method
+        static void CheckPatchFile()
+        {
+            //Get the Scripts Dir to start from
+            string ScriptsDir = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName;
+
+            //Double check that the directory really exists
+            if (Directory.Exists(ScriptsDir + @"\PatchDepot"))
+            {
+                string[] PatchFiles = Directory.GetFiles(ScriptsDir + @"\PatchDepot", "*.msu");
+
+                // With no .msu files nothing is logged, cleaned up or rebooted.
+                if (PatchFiles.Length > 0)
+                {
+                    ExpandMSU(PatchFiles);
+                }//if (PatchFiles.Length > 0 )
+            }//if (Directory.Exists(ScriptsDir + @"\PatchDepot"))
+        }//CheckPatchFile
+
+        static void ExpandMSU(string[] patches)
+        {
+            // The log is truncated on each run and written to the current working directory, not
+            // the PatchDepot folder, so its location depends on how the tool is started.
+            File.WriteAllText("patchlog.log", "");
+            File.AppendAllText("patchlog.log", Environment.NewLine);
+
+            string ScriptsDir = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName + @"\PatchDepot";
+
+            foreach (string patchfile in patches)
+            {
+                using (Process p = new Process())
+                {
+                    File.AppendAllText("patchlog.log", "Expanding " + patchfile);
+                    File.AppendAllText("patchlog.log", Environment.NewLine);
+
+                    p.StartInfo.FileName = @"c:\windows\system32\expand.exe";
+                    p.StartInfo.CreateNoWindow = true;
+                    p.StartInfo.UseShellExecute = true;
+                    // Each package is unpacked into PatchDepot itself, so the .cab files land
+                    // beside the .msu files that produced them.
+                    p.StartInfo.Arguments = " \"" + patchfile + "\"  -F:* \"" + ScriptsDir + "\"";
+                    p.Start();
+                    // Packages are expanded one at a time; servicing starts only after every
+                    // expand has exited.
+                    p.WaitForExit();
+                    //should have all the patches expanded over in ScriptsPath
+                }//using( Process p = new Process())
+            }//foreach( string patchfile in patches)
+
+            //Determine if running in 64 our 32 bit mode:
+            if (Environment.Is64BitOperatingSystem)
+            {
+                RunDISMExe64(ScriptsDir);
+            }
+            else
+            {
+                RunDISMExe32(ScriptsDir);
+            }
+        }//ExpandMSU
+
+        static void RunDISMExe64(string dest)
+        {
+            // sysnative
+            string ScriptsDir = dest;
+
+            // .cab files
+            foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
+            {
+                using (Process p = new Process())
+                {
+                    File.AppendAllText("patchlog.log", "Running DISM " + cabfiles);
+                    File.AppendAllText("patchlog.log", Environment.NewLine);
+
+                    // The trailing space in the file name is kept as written; the sysnative path
+                    // in the arguments is expanded by cmd because UseShellExecute passes %windir%
+                    // through the shell.
+                    p.StartInfo.FileName =  Environment.SystemDirectory + @"\cmd.exe ";
+                    p.StartInfo.CreateNoWindow = true;
+                    p.StartInfo.UseShellExecute = true;
+                    // Sysnative only resolves for a 32-bit process on a 64-bit system, where it
+                    // reaches the real 64-bit system32 instead of the redirected folder.
+                    p.StartInfo.Arguments = @"/c %windir%\sysnative\dism.exe /online /add-package /norestart /packagepath:""" + cabfiles + "\"";
+                    p.Start();
+                    p.WaitForExit();
+                }//using( Process p = new Process())
+            }//foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
+            // A one-second pause after the last servicing run, before the folder is listed and
+            // emptied.
+            Thread.Sleep(1000);
+            // Every file left in PatchDepot is collected here, including the original .msu files,
+            // so nothing is reapplied on the next run.
+            string[] allFiles= Directory.GetFiles( ScriptsDir );
+            DoCleanupAndReboot( allFiles );
+
+        }//RunDISMExe64
+
+        static void RunDISMExe32(string dest)
+        {
+            // system32
+            string ScriptsDir = dest;
+            // .cab files
+            foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
+            {
+                using (Process p = new Process())
+                {
+                    File.AppendAllText("patchlog.log", "Running DISM " + cabfiles);
+                    File.AppendAllText("patchlog.log", Environment.NewLine);
+
+                    p.StartInfo.FileName = Environment.SystemDirectory + @"\cmd.exe ";
+                    p.StartInfo.CreateNoWindow = true;
+                    p.StartInfo.UseShellExecute = true;
+                    // The 32-bit branch runs dism from system32 directly, since no redirection
+                    // applies there.
+                    p.StartInfo.Arguments = @"/c %windir%\system32\dism.exe /online /add-package /norestart /packagepath:""" + cabfiles + "\"";
+                    p.Start();
+                    p.WaitForExit();
+                }//using( Process p = new Process())
+            }//foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
+            Thread.Sleep(1000);
+            string[] allFiles = Directory.GetFiles(ScriptsDir);
+            DoCleanupAndReboot(allFiles);
+        }//RunDISMExe32
+
+        /// <summary>
+        /// Remove the remaining files so we don't reboot constantly
+        /// then issue a reboot for a fresh new day
+        /// </summary>
+        /// <param name="patchClean"></param>
+        static void DoCleanupAndReboot(string[] patchClean)
+        {
+            foreach (string other in patchClean)
+            {
+                File.AppendAllText("patchlog.log", "Deleting " + other);
+                File.AppendAllText("patchlog.log", Environment.NewLine);
+
+                // Deletion happens before the reboot is requested, so a failed delete throws and
+                // leaves the machine running.
+                File.Delete(other);
+            }//foreach (string other in patchClean)
+
+            File.AppendAllText("patchlog.log", "Attempting Reboot" );
+            File.AppendAllText("patchlog.log", Environment.NewLine);
+
+            // The restart is requested without waiting; shutdown's default delay applies.
+            Process.Start(@"c:\windows\system32\shutdown.exe", "/r");
+        }//DoCleanupAndReboot
+
+    }//class Program
+}//WindowsPatchingHelperClient
