@@ -9,6 +9,9 @@ namespace WindowsPatchingHelperClient
 {
     class Program
     {
+        // Set when an expand or DISM run fails, so its files are kept and no reboot is asked for.
+        static bool PatchFailed;
+
         static void Main(string[] args)
         {
             CheckPatchFile();
@@ -60,6 +63,12 @@ namespace WindowsPatchingHelperClient
                     // Packages are expanded one at a time; servicing starts only after every
                     // expand has exited.
                     p.WaitForExit();
+                    if (p.ExitCode != 0)
+                    {
+                        PatchFailed = true;
+                        File.AppendAllText("patchlog.log", "Expand failed with exit code " + p.ExitCode);
+                        File.AppendAllText("patchlog.log", Environment.NewLine);
+                    }
                     //should have all the patches expanded over in ScriptsPath
                 }//using( Process p = new Process())
             }//foreach( string patchfile in patches)
@@ -99,13 +108,20 @@ namespace WindowsPatchingHelperClient
                     p.StartInfo.Arguments = @"/c %windir%\sysnative\dism.exe /online /add-package /norestart /packagepath:""" + cabfiles + "\"";
                     p.Start();
                     p.WaitForExit();
+                    // 3010: added, with the restart that /norestart holds back still needed.
+                    if (p.ExitCode != 0 && p.ExitCode != 3010)
+                    {
+                        PatchFailed = true;
+                        File.AppendAllText("patchlog.log", "DISM failed with exit code " + p.ExitCode);
+                        File.AppendAllText("patchlog.log", Environment.NewLine);
+                    }
                 }//using( Process p = new Process())
             }//foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
             // A one-second pause after the last servicing run, before the folder is listed and
             // emptied.
             Thread.Sleep(1000);
             // Every file left in PatchDepot is collected here, including the original .msu files,
-            // so nothing is reapplied on the next run.
+            // so nothing is reapplied on the next run unless a patch failed.
             string[] allFiles= Directory.GetFiles( ScriptsDir );
             DoCleanupAndReboot( allFiles );
 
@@ -131,6 +147,13 @@ namespace WindowsPatchingHelperClient
                     p.StartInfo.Arguments = @"/c %windir%\system32\dism.exe /online /add-package /norestart /packagepath:""" + cabfiles + "\"";
                     p.Start();
                     p.WaitForExit();
+                    // 3010: added, with the restart that /norestart holds back still needed.
+                    if (p.ExitCode != 0 && p.ExitCode != 3010)
+                    {
+                        PatchFailed = true;
+                        File.AppendAllText("patchlog.log", "DISM failed with exit code " + p.ExitCode);
+                        File.AppendAllText("patchlog.log", Environment.NewLine);
+                    }
                 }//using( Process p = new Process())
             }//foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
             Thread.Sleep(1000);
@@ -140,11 +163,18 @@ namespace WindowsPatchingHelperClient
 
         /// <summary>
         /// Remove the remaining files so we don't reboot constantly
-        /// then issue a reboot for a fresh new day
+        /// then issue a reboot for a fresh new day; after a failed run keep them all and don't reboot
         /// </summary>
         /// <param name="patchClean"></param>
         static void DoCleanupAndReboot(string[] patchClean)
         {
+            if (PatchFailed)
+            {
+                File.AppendAllText("patchlog.log", "A patch failed: keeping PatchDepot's files, no reboot");
+                File.AppendAllText("patchlog.log", Environment.NewLine);
+                return;
+            }
+
             foreach (string other in patchClean)
             {
                 File.AppendAllText("patchlog.log", "Deleting " + other);

@@ -33,7 +33,19 @@ test_patch_run() {
   [ "$(grep -c '^Deleting ' <<<"$log")" -eq 6 ] || { echo "  not 6 Deleting lines"; return 1; }
   [ "$(tail -n 1 <<<"$log")" = "Attempting Reboot" ] || { echo "  the log does not end with the reboot"; return 1; }
   [ -z "$(ls -A "$depot")" ] || { echo "  PatchDepot is not empty"; return 1; }
-  has "$out" "shutdown: restart requested"
+  has "$out" "shutdown: restart requested" || return 1
+
+  # A failed expand (not a cabinet) and a failed DISM run (a broken .cab): all is kept, no restart.
+  (cd "$work" && echo broken >broken.msu && echo broken >Windows-KB3.cab &&
+    gcab -c -n p3.msu Windows-KB3.cab) || return 1
+  out=$("$top/stubs/start" "$work/p1.msu" "$work/p3.msu" "$work/broken.msu" 2>&1)
+  log=$(<"$run/patchlog.log")
+  has "$out" "DISM: added package $depot/Windows-KB1.cab" &&
+    has "$log" "Expand failed with exit code 1" x &&
+    has "$log" "DISM failed with exit code 1" x || return 1
+  ! grep -q -e '^Deleting ' -e 'Attempting Reboot' -e 'restart requested' <<<"$log$out" ||
+    { echo "  files deleted or a restart asked for after a failure"; return 1; }
+  [ "$(ls "$depot" | wc -l)" -eq 6 ] || { echo "  not all 6 files kept"; return 1; }
 }
 
 test_nothing_to_do() {
