@@ -84,13 +84,12 @@ namespace WindowsPatchingHelperClient
             }
         }//ExpandMSU
 
-        static void RunDISMExe64(string dest)
+        static void RunDISMExe64(string patchDepotDir)
         {
             // sysnative
-            string ScriptsDir = dest;
 
             // .cab files
-            foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
+            foreach (string cabfiles in Directory.GetFiles(patchDepotDir, "*.cab"))
             {
                 using (Process p = new Process())
                 {
@@ -116,23 +115,22 @@ namespace WindowsPatchingHelperClient
                         File.AppendAllText("patchlog.log", Environment.NewLine);
                     }
                 }//using( Process p = new Process())
-            }//foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
+            }//foreach (string cabfiles in Directory.GetFiles(patchDepotDir, "*.cab"))
             // A one-second pause after the last servicing run, before the folder is listed and
             // emptied.
             Thread.Sleep(1000);
             // Every file left in PatchDepot is collected here, including the original .msu files,
             // so nothing is reapplied on the next run unless a patch failed.
-            string[] allFiles= Directory.GetFiles( ScriptsDir );
+            string[] allFiles= Directory.GetFiles( patchDepotDir );
             DoCleanupAndReboot( allFiles );
 
         }//RunDISMExe64
 
-        static void RunDISMExe32(string dest)
+        static void RunDISMExe32(string patchDepotDir)
         {
             // system32
-            string ScriptsDir = dest;
             // .cab files
-            foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
+            foreach (string cabfiles in Directory.GetFiles(patchDepotDir, "*.cab"))
             {
                 using (Process p = new Process())
                 {
@@ -155,9 +153,9 @@ namespace WindowsPatchingHelperClient
                         File.AppendAllText("patchlog.log", Environment.NewLine);
                     }
                 }//using( Process p = new Process())
-            }//foreach (string cabfiles in Directory.GetFiles(ScriptsDir, "*.cab"))
+            }//foreach (string cabfiles in Directory.GetFiles(patchDepotDir, "*.cab"))
             Thread.Sleep(1000);
-            string[] allFiles = Directory.GetFiles(ScriptsDir);
+            string[] allFiles = Directory.GetFiles(patchDepotDir);
             DoCleanupAndReboot(allFiles);
         }//RunDISMExe32
 
