@@ -44,7 +44,7 @@ namespace WindowsPatchingHelperClient
             File.WriteAllText("patchlog.log", "");
             File.AppendAllText("patchlog.log", Environment.NewLine);
 
-            string ScriptsDir = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName + @"\PatchDepot";
+            string PatchDepotDir = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName + @"\PatchDepot";
 
             foreach (string patchfile in patches)
             {
@@ -58,7 +58,7 @@ namespace WindowsPatchingHelperClient
                     p.StartInfo.UseShellExecute = true;
                     // Each package is unpacked into PatchDepot itself, so the .cab files land
                     // beside the .msu files that produced them.
-                    p.StartInfo.Arguments = " \"" + patchfile + "\"  -F:* \"" + ScriptsDir + "\"";
+                    p.StartInfo.Arguments = " \"" + patchfile + "\"  -F:* \"" + PatchDepotDir + "\"";
                     p.Start();
                     // Packages are expanded one at a time; servicing starts only after every
                     // expand has exited.
@@ -69,18 +69,18 @@ namespace WindowsPatchingHelperClient
                         File.AppendAllText("patchlog.log", "Expand failed with exit code " + p.ExitCode);
                         File.AppendAllText("patchlog.log", Environment.NewLine);
                     }
-                    //should have all the patches expanded over in ScriptsPath
+                    //should have all the patches expanded over in PatchDepotDir
                 }//using( Process p = new Process())
             }//foreach( string patchfile in patches)
 
             //Determine if running in 64 our 32 bit mode:
             if (Environment.Is64BitOperatingSystem)
             {
-                RunDISMExe64(ScriptsDir);
+                RunDISMExe64(PatchDepotDir);
             }
             else
             {
-                RunDISMExe32(ScriptsDir);
+                RunDISMExe32(PatchDepotDir);
             }
         }//ExpandMSU
 
