@@ -89,11 +89,11 @@ namespace WindowsPatchingHelperClient
             // sysnative
 
             // .cab files
-            foreach (string cabfiles in Directory.GetFiles(patchDepotDir, "*.cab"))
+            foreach (string cabfile in Directory.GetFiles(patchDepotDir, "*.cab"))
             {
                 using (Process p = new Process())
                 {
-                    File.AppendAllText("patchlog.log", "Running DISM " + cabfiles);
+                    File.AppendAllText("patchlog.log", "Running DISM " + cabfile);
                     File.AppendAllText("patchlog.log", Environment.NewLine);
 
                     // The trailing space in the file name is kept as written; the sysnative path
@@ -104,7 +104,7 @@ namespace WindowsPatchingHelperClient
                     p.StartInfo.UseShellExecute = true;
                     // Sysnative only resolves for a 32-bit process on a 64-bit system, where it
                     // reaches the real 64-bit system32 instead of the redirected folder.
-                    p.StartInfo.Arguments = @"/c %windir%\sysnative\dism.exe /online /add-package /norestart /packagepath:""" + cabfiles + "\"";
+                    p.StartInfo.Arguments = @"/c %windir%\sysnative\dism.exe /online /add-package /norestart /packagepath:""" + cabfile + "\"";
                     p.Start();
                     p.WaitForExit();
                     // 3010: added, with the restart that /norestart holds back still needed.
@@ -115,7 +115,7 @@ namespace WindowsPatchingHelperClient
                         File.AppendAllText("patchlog.log", Environment.NewLine);
                     }
                 }//using( Process p = new Process())
-            }//foreach (string cabfiles in Directory.GetFiles(patchDepotDir, "*.cab"))
+            }//foreach (string cabfile in Directory.GetFiles(patchDepotDir, "*.cab"))
             // A one-second pause after the last servicing run, before the folder is listed and
             // emptied.
             Thread.Sleep(1000);
@@ -130,11 +130,11 @@ namespace WindowsPatchingHelperClient
         {
             // system32
             // .cab files
-            foreach (string cabfiles in Directory.GetFiles(patchDepotDir, "*.cab"))
+            foreach (string cabfile in Directory.GetFiles(patchDepotDir, "*.cab"))
             {
                 using (Process p = new Process())
                 {
-                    File.AppendAllText("patchlog.log", "Running DISM " + cabfiles);
+                    File.AppendAllText("patchlog.log", "Running DISM " + cabfile);
                     File.AppendAllText("patchlog.log", Environment.NewLine);
 
                     p.StartInfo.FileName = Environment.SystemDirectory + @"\cmd.exe ";
@@ -142,7 +142,7 @@ namespace WindowsPatchingHelperClient
                     p.StartInfo.UseShellExecute = true;
                     // The 32-bit branch runs dism from system32 directly, since no redirection
                     // applies there.
-                    p.StartInfo.Arguments = @"/c %windir%\system32\dism.exe /online /add-package /norestart /packagepath:""" + cabfiles + "\"";
+                    p.StartInfo.Arguments = @"/c %windir%\system32\dism.exe /online /add-package /norestart /packagepath:""" + cabfile + "\"";
                     p.Start();
                     p.WaitForExit();
                     // 3010: added, with the restart that /norestart holds back still needed.
@@ -153,7 +153,7 @@ namespace WindowsPatchingHelperClient
                         File.AppendAllText("patchlog.log", Environment.NewLine);
                     }
                 }//using( Process p = new Process())
-            }//foreach (string cabfiles in Directory.GetFiles(patchDepotDir, "*.cab"))
+            }//foreach (string cabfile in Directory.GetFiles(patchDepotDir, "*.cab"))
             Thread.Sleep(1000);
             string[] allFiles = Directory.GetFiles(patchDepotDir);
             DoCleanupAndReboot(allFiles);
